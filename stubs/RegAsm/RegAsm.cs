@@ -18,7 +18,7 @@ namespace RegAsm
 			string chemin = null;
 			foreach (string argument in args)
 			{
-				if (argument.Equals("/unregister", StringComparison.OrdinalIgnoreCase) || argument.Equals("/u", StringComparison.OrdinalIgnoreCase))
+				if (argument.Equals("/unregister", StringComparison.OrdinalIgnoreCase))
 				{
 					desenregistrer = true;
 				}

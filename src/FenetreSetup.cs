@@ -489,8 +489,13 @@ namespace DXFExportSetup
 			string sortieRegAsm;
 			if (System.IO.File.Exists(dll))
 			{
-				// Unregistering needs the DLL, so it runs before the files are deleted.
-				Executer(Programme.RegAsm, "/nologo /unregister \"" + dll + "\"", out sortieRegAsm);
+				// Unregistering needs the DLL, so it runs before the files are deleted, and a failure
+				// stops before them.
+				int code = Executer(Programme.RegAsm, "/nologo /unregister \"" + dll + "\"", out sortieRegAsm);
+				if (code != 0)
+				{
+					throw new Exception("le retrait de SolidWorks a échoué (RegAsm " + code + ").\n" + sortieRegAsm.Trim());
+				}
 			}
 
 			etat("Suppression des fichiers…");

@@ -170,12 +170,7 @@ namespace DXFExportSetup.Tests
 			Environment.CurrentDirectory = temp;
 			if (regAsmEnEchec)
 			{
-				foreach (string chemin in new[] { @"Microsoft.NET\Framework64\v4.0.30319\RegAsm.exe", "Microsoft.NET/Framework64/v4.0.30319/RegAsm.exe" })
-				{
-					Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(temp, chemin)));
-					File.WriteAllText(Path.Combine(temp, chemin), "#!/bin/sh\nexit 3\n");
-					Process.Start("chmod", "+x \"" + chemin + "\"").WaitForExit();
-				}
+				RegAsmEnEchec();
 			}
 			FenetreSetup fenetre = Ouvrir(false);
 			Champ<TextBox>(fenetre, "txtDossier").Text = temp;
@@ -184,6 +179,31 @@ namespace DXFExportSetup.Tests
 			Assert.StartsWith(message, Champ<Label>(fenetre, "lblEtat").Text);
 			Assert.Equal("Réessayer", Champ<Button>(fenetre, "btnAction").Text);
 			Assert.Null(Registry.LocalMachine.OpenSubKey(Programme.CleDesinstallation));
+		}
+
+		[Fact]
+		public void DesinstallationEchoueSiLeRetraitEchoue()
+		{
+			string dossier = Installer();
+			Environment.CurrentDirectory = temp;
+			RegAsmEnEchec();
+			FenetreSetup fenetre = Ouvrir(true);
+			Cliquer(fenetre, "btnAction");
+
+			Assert.StartsWith("Échec : le retrait de SolidWorks a échoué (RegAsm 3)", Champ<Label>(fenetre, "lblEtat").Text);
+			Assert.True(File.Exists(Path.Combine(dossier, "DXFExport.dll")));
+			Assert.NotNull(Registry.LocalMachine.OpenSubKey(Programme.CleDesinstallation));
+		}
+
+		/// <summary>From temp, Programme.RegAsm is a RegAsm that refuses.</summary>
+		private void RegAsmEnEchec()
+		{
+			foreach (string chemin in new[] { @"Microsoft.NET\Framework64\v4.0.30319\RegAsm.exe", "Microsoft.NET/Framework64/v4.0.30319/RegAsm.exe" })
+			{
+				Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(temp, chemin)));
+				File.WriteAllText(Path.Combine(temp, chemin), "#!/bin/sh\nexit 3\n");
+				Process.Start("chmod", "+x \"" + chemin + "\"").WaitForExit();
+			}
 		}
 
 		private FenetreSetup Ouvrir(bool desinstaller)

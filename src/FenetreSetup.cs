@@ -251,19 +251,19 @@ namespace DXFExportSetup
 		}
 
 		/// <summary>Vérifie une fois de plus le chemin retenu, même saisi à la main.</summary>
-		private static string VerifierDossier(string d)
+		private static string VerifierDossier(string dossier)
 		{
 			// Empty, relative and UNC paths are rejected before DriveInfo, which needs a drive
 			// root. A null return means the path is accepted; otherwise the message is shown to
 			// the user.
-			if (string.IsNullOrEmpty(d) || !System.IO.Path.IsPathRooted(d) || d.StartsWith(@"\\"))
+			if (string.IsNullOrEmpty(dossier) || !System.IO.Path.IsPathRooted(dossier) || dossier.StartsWith(@"\\"))
 			{
 				return "Choisis un dossier sur un disque de ce PC (par exemple C:\\ ou D:\\).";
 			}
 
 			try
 			{
-				System.IO.DriveInfo disque = new System.IO.DriveInfo(System.IO.Path.GetPathRoot(d));
+				System.IO.DriveInfo disque = new System.IO.DriveInfo(System.IO.Path.GetPathRoot(dossier));
 				if (!disque.IsReady)
 				{
 					return "Le disque " + disque.Name + " n'est pas disponible.";

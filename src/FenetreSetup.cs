@@ -112,7 +112,7 @@ namespace DXFExportSetup
 			}
 			else if (dossierExistant != null)
 			{
-				// Mise à jour sur place : le dossier d'installation ne se choisit pas (il doit rester celui desenregistré).
+				// Mise à jour sur place : le dossier d'installation ne se choisit pas (il doit rester celui enregistré).
 				lblTexte.Text = "DXF Export est déjà installé sur ce PC : il va être mis à jour à son emplacement actuel.\n\n" +
 				                "Pour l'installer ailleurs, désinstalle-le d'abord depuis les Paramètres de Windows (Applications).";
 				txtDossier.Text = dossierExistant;
